@@ -14,11 +14,11 @@ namespace Microsoft.Tests
 		public static readonly string ConnectionString = Environment.GetEnvironmentVariable("DB");
 
 		// what the page designer shows: a vote outside any request, reading poll.xml from the working folder
-		public static string RenderAtDesignTime(string folder, DesignMode mode)
+		public static string RenderAtDesignTime(string folder, DesignMode mode, string connectionString)
 		{
 			Environment.CurrentDirectory = folder;
 			Vote vote = new Vote();
-			vote.ConnectionString = ConnectionString;
+			vote.ConnectionString = connectionString;
 			vote.DesignMode = mode;
 			vote.RenderAtDesignTime();
 			StringWriter html = new StringWriter();
@@ -49,7 +49,7 @@ namespace Microsoft.Tests
 			IncrementPoll(poll, "Red");
 			IncrementPoll(poll, "Blue");
 
-			string results = RenderAtDesignTime(folder, DesignMode.Results);
+			string results = RenderAtDesignTime(folder, DesignMode.Results, ConnectionString);
 			Assert.Contains("Which colour?", results);
 			Assert.Contains("Warm red: </td>", results);
 			Assert.Contains("(66.7%)", results);
@@ -58,12 +58,15 @@ namespace Microsoft.Tests
 			Assert.Contains("Your vote:</td>", results);
 			Assert.Contains("Total votes: <b>3</b>", results);
 
-			string question = RenderAtDesignTime(folder, DesignMode.Question);
+			string question = RenderAtDesignTime(folder, DesignMode.Question, ConnectionString);
 			Assert.Contains("Which colour?", question);
 			Assert.Equal(3, Regex.Matches(question, "type=\"radio\"").Count);
 			Assert.Contains("value=\"Blue\"", question);
 			Assert.Contains("value=\"Vote\"", question);
 			Assert.DoesNotContain("Total votes", question);
+
+			// with no connection string there are no counts to show
+			Assert.Contains("Total votes: <b>0</b>", RenderAtDesignTime(folder, DesignMode.Results, null));
 		}
 	}
 }

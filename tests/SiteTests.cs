@@ -87,7 +87,11 @@ namespace Microsoft.Tests
 			Assert.Equal("JScript", browser.PollCookie());
 
 			// the vote reached the database
-			Assert.Contains("Total votes: <b>" + TotalVotes(page) + "</b>", DesignTimeTests.RenderAtDesignTime(AppDomain.CurrentDomain.BaseDirectory, DesignMode.Results));
+			Assert.Contains("Total votes: <b>" + TotalVotes(page) + "</b>", DesignTimeTests.RenderAtDesignTime(AppDomain.CurrentDomain.BaseDirectory, DesignMode.Results, DesignTimeTests.ConnectionString));
+
+			// a page that gives the connection string itself records the vote through it
+			browser.Get("Connection.aspx");
+			Assert.Contains("Your vote: <b>Visual Studio</b>", browser.Vote("VisualStudio"));
 		}
 
 		[Fact]

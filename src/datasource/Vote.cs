@@ -333,6 +333,8 @@ namespace Microsoft
 				dbConnection = new SqlConnection(dbConnectionString);
 			else if (!isDesignTime)
 				dbConnection = new SqlConnection(ConfigurationSettings.AppSettings[polldetails.ConnectionAppSettingKey]);
+			else
+				return choiceResults;
 
 			// Construct the command to retrieve the counts
 			SqlCommand sqlCommand = new SqlCommand("GetVoteCount", dbConnection);
@@ -531,7 +533,7 @@ namespace Microsoft
 				return;
 
 			// Construct the command to update the count
-			SqlConnection dbConnection = new SqlConnection(ConfigurationSettings.AppSettings[polldetails.ConnectionAppSettingKey]);
+			SqlConnection dbConnection = new SqlConnection(dbConnectionString != null ? dbConnectionString : ConfigurationSettings.AppSettings[polldetails.ConnectionAppSettingKey]);
 			SqlCommand sqlCommand = new SqlCommand("IncrementPoll", dbConnection);
 			sqlCommand.CommandType = CommandType.StoredProcedure;
 			SqlParameter sqlParameter = sqlCommand.Parameters.Add(new SqlParameter("@PollName", SqlDbType.NVarChar, 128));

@@ -12,8 +12,6 @@ namespace Microsoft
 			Vote control = (Vote)Component;
 			control.RenderAtDesignTime();
 
-			ControlCollection builder = control.Controls;
-
 			return base.GetDesignTimeHtml();
 		}
 	}

@@ -47,12 +47,12 @@ namespace Microsoft
 
 		public PollDetails(XmlDocument dom)
 		{
-			XmlNode PollElement = dom.SelectSingleNode("Poll");
-			name = PollElement.Attributes["name"].Value;
-			connectionAppSettingKey = PollElement.Attributes["connectionAppSettingKey"].Value;
-			question = PollElement.SelectSingleNode("Question").InnerText;
+			XmlNode pollElement = dom.SelectSingleNode("Poll");
+			name = pollElement.Attributes["name"].Value;
+			connectionAppSettingKey = pollElement.Attributes["connectionAppSettingKey"].Value;
+			question = pollElement.SelectSingleNode("Question").InnerText;
 
-			XmlNodeList childNodes = PollElement.SelectSingleNode("Choices").ChildNodes;
+			XmlNodeList childNodes = pollElement.SelectSingleNode("Choices").ChildNodes;
 			foreach(XmlNode childNode in childNodes) {
 				choices.Add(childNode.Name, childNode.InnerText);
 			}
@@ -273,8 +273,7 @@ namespace Microsoft
 			if (!isDesignTime)
 				return;
 
-			if (isDesignTime)
-				InitializeControl();
+			InitializeControl();
 
 			Controls.Clear();
 
@@ -471,7 +470,7 @@ namespace Microsoft
 				percentageVoted = ((double)numVotedFor / subTotal) * 100;
 
 				// build the choices table cell
-				choicesTableCell.Text = (string)polldetails.Choices[key] + ": ";
+				choicesTableCell.Text = polldetails.Choices[key] + ": ";
 				choicesTableCell.VerticalAlign = VerticalAlign.Top;
 				choicesTableCell.ControlStyle.CopyFrom(itemStyle);
 				choicesTableCell.Wrap = false;

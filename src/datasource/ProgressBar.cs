@@ -10,7 +10,7 @@ namespace Microsoft {
 		[DefaultProperty("Text")]
 		public class ProgressBar : WebControl, INamingContainer {
 			private int progress;
-			private int percentOfProgress;
+			private int filledCells;
 
 			public ProgressBar()
 			{
@@ -53,7 +53,7 @@ namespace Microsoft {
 					}
 
 					if (progress != 0)
-						percentOfProgress = progress/5;
+						filledCells = progress/5;
 				}
 			}
 
@@ -71,7 +71,7 @@ namespace Microsoft {
 					TableCell barTableCell = new TableCell();
 					barTableCell.Width = 5;
 					barTableCell.Height = 16;
-					if (i < percentOfProgress)
+					if (i < filledCells)
 						barTableCell.BackColor = ForeColor;
 					else
 						barTableCell.BackColor = BackColor;
